@@ -213,8 +213,7 @@ namespace Welvorix.ExtSetup {
                 string tmp = Path.Combine(Path.GetTempPath(),
                     "MELRATRA-Uninstall-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
                 File.Copy(self, tmp, true);
-                string protected1 = tmp;
-                var psi = new ProcessStartInfo(protected1,
+                var psi = new ProcessStartInfo(tmp,
                     "--remove-from \"" + appDir + "\" --wait " + Process.GetCurrentProcess().Id);
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
